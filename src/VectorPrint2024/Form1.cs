@@ -107,6 +107,7 @@ namespace VectorPrint2024
                 response.ContentLength64 = buffer.Length;
                 response.StatusCode = statusCode;
                 response.OutputStream.Write(buffer, 0, buffer.Length);
+                response.Close();
             }
         }
 
@@ -140,7 +141,7 @@ namespace VectorPrint2024
                 printDocument1.DefaultPageSettings.PaperSize = new PaperSize("Legal", 300, 140000);
                 System.Console.WriteLine(printDocument1.DefaultPageSettings.PaperSize.ToString());
                 printDocument1.Print();
-                notifyIcon1.Text = "Impresion enviada a " + nombreImpresora;
+                notifyIcon1.BalloonTipText = "Impresion enviada a " + nombreImpresora;
                 notifyIcon1.ShowBalloonTip(500);
             }
         }
