@@ -480,6 +480,7 @@ namespace VectorPrint2024
         {
             WindowState = FormWindowState.Minimized;
             this.Hide();
+            notificacionInicio();
         }
 
         private void button1_Click(object sender, EventArgs e)
