@@ -33,7 +33,7 @@ namespace VectorPrint2024
             notifyIcon1.ShowBalloonTip(500);
         }
 
-        private void responseHandler(string sRespuesta)
+        private bool responseHandler(string sRespuesta)
         {
             try
             {
@@ -60,10 +60,12 @@ namespace VectorPrint2024
                         }
                     }
                 }
+                return true;
             }
             catch (Exception z)
             {
                 System.Console.WriteLine(z.ToString());
+                return false;
             }
 
 
@@ -90,11 +92,11 @@ namespace VectorPrint2024
                     text = reader.ReadToEnd();
                 }
                 System.Console.WriteLine(text);
-                this.responseHandler(text);
+                bool atendido = this.responseHandler(text);
 
                 var response = context.Response;
 
-                int statusCode = (int)HttpStatusCode.OK;
+                int statusCode = atendido ? (int)HttpStatusCode.OK : (int)HttpStatusCode.InternalServerError;
                 string responseString = "Hola mundo";
 
                 // Construct a response.
@@ -149,6 +151,7 @@ namespace VectorPrint2024
         int ancho = 0, yPos = 0;
         private void printDocument1_PrintPage(object sender, PrintPageEventArgs e)
         {
+            font?.Dispose();
             font = new Font(FontFamily.GenericSansSerif, 8, FontStyle.Regular); ;
             StringFormat strFormatCenter = new StringFormat();
             StringFormat strFormatLeft = new StringFormat();
@@ -177,10 +180,12 @@ namespace VectorPrint2024
             {
                 if (item.type.Equals("size"))
                 {
+                    font.Dispose();
                     font = new Font(FontFamily.GenericSansSerif, int.Parse(item.value));
                 }
                 else if (item.type.Equals("blond"))
                 {
+                    Font anterior = font;
                     if (item.value.Equals("1"))
                     {
                         font = new Font(font, FontStyle.Bold);
@@ -189,15 +194,16 @@ namespace VectorPrint2024
                     {
                         font = new Font(font, FontStyle.Regular);
                     }
+                    anterior.Dispose();
                 }
                 else if (item.type.Equals("LOGO"))
                 {
                     if (!urlLogo.Equals(item.value.ToString()))
                     {
-                        urlLogo = item.value;
                         using (WebClient client = new WebClient())
                         {
                             client.DownloadFile(new Uri(item.value), Path.GetTempPath() + "/logo.bmp");
+                            urlLogo = item.value;
                             using (Image logo = Image.FromFile(Path.GetTempPath() + "/logo.bmp"))
                             {
                                 imprimirImagen(logo, e);
@@ -343,7 +349,8 @@ namespace VectorPrint2024
                     else
                     {
                         e.Graphics.DrawString(positions[0], font, Brushes.Black, 0, yPos, new StringFormat());
-                        e.Graphics.DrawString(positions[1], font, Brushes.Black, ancho - e.Graphics.MeasureString(positions[1], font).Width, yPos, new StringFormat());
+                        if (positions.Length > 1)
+                            e.Graphics.DrawString(positions[1], font, Brushes.Black, ancho - e.Graphics.MeasureString(positions[1], font).Width, yPos, new StringFormat());
                     }
 
 
@@ -371,7 +378,11 @@ namespace VectorPrint2024
         }
         public void AbrirCajonMonedero()
         {
-            var printerName = printDocument1.PrinterSettings.PrinterName;
+            var printerName = existPrinter(objDatos.nombreImpresora ?? "");
+            if (printerName.Equals(""))
+            {
+                printerName = getDefaultPrinter();
+            }
             string pPrinterName = Environment.MachineName;
             string printerPath = @"\\" + Environment.MachineName + "\\" + printerName;
 
@@ -379,7 +390,7 @@ namespace VectorPrint2024
             SafeFileHandle printerHandle = CreateFile(printerPath, System.IO.FileAccess.Write, 0, IntPtr.Zero,
                         System.IO.FileMode.OpenOrCreate, 0, IntPtr.Zero);
             if (printerHandle.IsInvalid)  // Open file failed
-                System.Console.WriteLine("Error abriendo impresora");
+                throw new IOException("Error abriendo impresora");
             else
             {
                 FileStream fs = new FileStream(printerHandle, System.IO.FileAccess.ReadWrite);
@@ -421,12 +432,10 @@ namespace VectorPrint2024
 
         public Image GenerateQRCode(string code)
         {
-            QRCoder.QRCodeGenerator qrGenerator = new QRCoder.QRCodeGenerator();
-            QRCoder.QRCodeData qrCodeData = qrGenerator.CreateQrCode(code, QRCoder.QRCodeGenerator.ECCLevel.L);
-
-            var qrCode = new QRCoder.QRCode(qrCodeData);
-            var qrCodeAsBitmap = qrCode.GetGraphic(20);
-
+            using (QRCoder.QRCodeGenerator qrGenerator = new QRCoder.QRCodeGenerator())
+            using (QRCoder.QRCodeData qrCodeData = qrGenerator.CreateQrCode(code, QRCoder.QRCodeGenerator.ECCLevel.L))
+            using (var qrCode = new QRCoder.QRCode(qrCodeData))
+            using (var qrCodeAsBitmap = qrCode.GetGraphic(20))
             using (var stream = new MemoryStream())
             {
                 qrCodeAsBitmap.Save(Path.GetTempPath() + "/qr.png", System.Drawing.Imaging.ImageFormat.Bmp);

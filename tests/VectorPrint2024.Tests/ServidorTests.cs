@@ -136,11 +136,14 @@ namespace VectorPrint2024.Tests
         }
 
         [Fact]
-        public void Cajon_RecibeLaSecuenciaDeApertura()
+        public void Cajon_RecibeLaSecuenciaDeAperturaEnLaImpresoraPedida()
         {
+            var apertura = new byte[] { 0x1B, 0x70, 0x00, 0x3C, 0xF0 };
             Enviar(JsonConvert.SerializeObject(new DataPrint { id = "k1", papel = "rollo 57mm", tipoDocumento = "CAJON", nombreImpresora = "" }));
+            Assert.Equal(apertura, File.ReadAllBytes(Path.Combine(carpetaCajon, ColaPredeterminada())));
 
-            Assert.Equal(new byte[] { 0x1B, 0x70, 0x00, 0x3C, 0xF0 }, File.ReadAllBytes(Path.Combine(carpetaCajon, ColaPredeterminada())));
+            Enviar(JsonConvert.SerializeObject(new DataPrint { id = "k2", papel = "rollo 57mm", tipoDocumento = "CAJON", nombreImpresora = "Cocina" }));
+            Assert.Equal(apertura, File.ReadAllBytes(Path.Combine(carpetaCajon, "Cocina")));
             Assert.DoesNotContain("Exception", Salida());
         }
 
