@@ -38,7 +38,6 @@ namespace VectorPrint2024
             try
             {
                 this.consoleLog("Respuesta: " + sRespuesta);
-                objDatos = new DataPrint();
                 objDatos = JsonConvert.DeserializeObject<DataPrint>(sRespuesta);
                 if (objDatos != null)
                 {
@@ -233,7 +232,6 @@ namespace VectorPrint2024
                 }
                 else if (item.type.Equals("text-center") || item.type.Equals("text"))
                 {
-                    SizeF textSize = e.Graphics.MeasureString(item.value, font);
                     string[] lines = item.value.Split(new char[] { '\n' });
                     foreach (string line in lines)
                     {
@@ -383,7 +381,6 @@ namespace VectorPrint2024
             {
                 printerName = getDefaultPrinter();
             }
-            string pPrinterName = Environment.MachineName;
             string printerPath = @"\\" + Environment.MachineName + "\\" + printerName;
 
             // Open the printer as a generic file
@@ -436,7 +433,6 @@ namespace VectorPrint2024
             using (QRCoder.QRCodeData qrCodeData = qrGenerator.CreateQrCode(code, QRCoder.QRCodeGenerator.ECCLevel.L))
             using (var qrCode = new QRCoder.QRCode(qrCodeData))
             using (var qrCodeAsBitmap = qrCode.GetGraphic(20))
-            using (var stream = new MemoryStream())
             {
                 qrCodeAsBitmap.Save(Path.GetTempPath() + "/qr.png", System.Drawing.Imaging.ImageFormat.Bmp);
             }
