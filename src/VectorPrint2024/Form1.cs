@@ -151,7 +151,7 @@ namespace VectorPrint2024
         private void printDocument1_PrintPage(object sender, PrintPageEventArgs e)
         {
             font?.Dispose();
-            font = new Font(FontFamily.GenericSansSerif, 8, FontStyle.Regular); ;
+            font = new Font(FontFamily.GenericSansSerif, 8, FontStyle.Regular);
             StringFormat strFormatCenter = new StringFormat();
             StringFormat strFormatLeft = new StringFormat();
             yPos = 0;
@@ -197,7 +197,7 @@ namespace VectorPrint2024
                 }
                 else if (item.type.Equals("LOGO"))
                 {
-                    if (!urlLogo.Equals(item.value.ToString()))
+                    if (!urlLogo.Equals(item.value))
                     {
                         using (WebClient client = new WebClient())
                         {
@@ -331,7 +331,7 @@ namespace VectorPrint2024
                                     texto = texto + " " + palabra;
 
                                 }
-                                e.Graphics.DrawString(texto, font, Brushes.Black, (startCenter), yPos, strFormatLeft);
+                                e.Graphics.DrawString(texto, font, Brushes.Black, startCenter, yPos, strFormatLeft);
                             }
                             else
                             {
@@ -407,7 +407,7 @@ namespace VectorPrint2024
             foreach (var impresoraEncontrada in PrinterSettings.InstalledPrinters)
             {
                 printDocument1.PrinterSettings.PrinterName = impresoraEncontrada.ToString();
-                if (printDocument1.PrinterSettings.IsDefaultPrinter == true)
+                if (printDocument1.PrinterSettings.IsDefaultPrinter)
                 {
                     return impresoraEncontrada.ToString();
                 }
