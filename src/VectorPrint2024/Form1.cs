@@ -369,10 +369,10 @@ namespace VectorPrint2024
         }
         private void imprimirImagen(Image imagen, PrintPageEventArgs e)
         {
-            int anchoActual = imagen.Height * ancho / imagen.Width;
+            int altoActual = imagen.Height * ancho / imagen.Width;
             e.Graphics.DrawImage(imagen,
-                            0, yPos, ancho, anchoActual);
-            yPos = yPos + (anchoActual) + (int)(font.Size + font.Size / 2);
+                            0, yPos, ancho, altoActual);
+            yPos = yPos + altoActual + (int)(font.Size + font.Size / 2);
         }
         public void AbrirCajonMonedero()
         {
