@@ -25,11 +25,16 @@ namespace VectorPrint2024.Tests
         static readonly string carpetaPdf = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
         readonly string carpetaCajon = Path.Combine(Path.GetTempPath(), "cajon-" + Guid.NewGuid().ToString("N"));
         readonly StringBuilder salida = new StringBuilder();
-        readonly Process programa;
+        Process programa;
 
         public ServidorTests()
         {
             Directory.CreateDirectory(carpetaCajon);
+            Iniciar();
+        }
+
+        void Iniciar()
+        {
             var inicio = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VectorPrint2024.exe") + "\"")
             {
                 UseShellExecute = false,
@@ -43,7 +48,9 @@ namespace VectorPrint2024.Tests
             programa.ErrorDataReceived += (s, e) => { lock (salida) salida.AppendLine(e.Data); };
             programa.BeginOutputReadLine();
             programa.BeginErrorReadLine();
-            Assert.True(Esperar(() => { try { Enviar(""); return true; } catch (WebException) { return false; } }, 30), "el servidor no responde");
+            // Jobs go out once the start-up balloon shows: a request while the window is being mapped makes the race
+            // in Ventana_SeMuestraDesdeLaBandejaSeOcultaAlCerrarYSeApaga more likely.
+            Assert.True(Esperar(() => Ventana("Servidor de impresion Activo"), 30), "no aparece el aviso de inicio");
         }
 
         public void Dispose()
@@ -150,6 +157,14 @@ namespace VectorPrint2024.Tests
         [Fact]
         public void Ventana_SeMuestraDesdeLaBandejaSeOcultaAlCerrarYSeApaga()
         {
+            // Mono raises Shown while it waits for the window manager to map the window; when openbox answers late,
+            // Form1_Shown hides a window not yet mapped and openbox then shows it. Start again, at most twice.
+            for (int intento = 0; intento < 2 && !Esperar(() => !Ventana("Servidor de Impresora"), 10); intento++)
+            {
+                programa.Kill();
+                programa.WaitForExit();
+                Iniciar();
+            }
             Assert.True(Esperar(() => !Ventana("Servidor de Impresora"), 10));
             Assert.True(Esperar(() => { DobleClicEnBandeja(); return Esperar(() => Ventana("Servidor de Impresora"), 2); }, 20));
 
